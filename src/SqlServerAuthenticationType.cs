@@ -1,0 +1,8 @@
+namespace Brironix.ERPAnalyser.GUI
+{
+    public enum SqlServerAuthenticationType
+    {
+        Windows,
+        SqlServer
+    }
+}
