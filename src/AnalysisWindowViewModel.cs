@@ -90,8 +90,9 @@ namespace Brironix.ERPAnalyser.GUI
                         // * 100 = 40.
                         return (decimal)completedProcessors / totalProcessors * 100;
                     case AnalysisStage.UploadingAssets:
-                        // Example: 6 of 8 files uploaded gives 75.
-                        return (decimal)UploadedAssets / AssetsToUpload * 100;
+                        // Example: 6 of 8 files uploaded gives 75. With no files to upload
+                        // there is nothing left to do, so it gives 100.
+                        return AssetsToUpload == 0 ? 100 : (decimal)UploadedAssets / AssetsToUpload * 100;
                     case AnalysisStage.Succeeded:
                         return 100;
                     default:

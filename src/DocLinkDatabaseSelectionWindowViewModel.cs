@@ -223,15 +223,18 @@ namespace Brironix.ERPAnalyser.GUI
 
         string SqlServerDatabase => SqlServerDatabases.ElementAtOrDefault(SelectedSqlServerDatabaseIndex);
 
-        int SqlServerDatabaseRefreshAttempts { get; set; }
+        int _sqlServerDatabaseRefreshAttempts;
+
+        int SqlServerDatabaseRefreshAttempts => System.Threading.Volatile.Read(ref _sqlServerDatabaseRefreshAttempts);
 
         /// <summary>
         /// Every credential or server change starts a new refresh; a counter lets only the newest
-        /// one publish results, so late replies from stale credentials are dropped.
+        /// one publish results, so late replies from stale credentials are dropped. The counter is
+        /// raised atomically, because the server name arrives from a background thread.
         /// </summary>
         void RefreshSqlServerDatabases()
         {
-            var attemptNumber = ++SqlServerDatabaseRefreshAttempts;
+            var attemptNumber = System.Threading.Interlocked.Increment(ref _sqlServerDatabaseRefreshAttempts);
             Func<bool> anotherRefreshHasStarted = () => SqlServerDatabaseRefreshAttempts > attemptNumber;
 
             LoadingSqlServerDatabases = true;

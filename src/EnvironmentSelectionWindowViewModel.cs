@@ -143,7 +143,10 @@ namespace Brironix.ERPAnalyser.GUI
             {
                 try
                 {
-                    EnteredSiteName = SiteNameRetriever.SiteNameFor(capturedEnteredSiteId);
+                    var siteName = SiteNameRetriever.SiteNameFor(capturedEnteredSiteId);
+                    // A stale lookup leaves the name of the ID now entered alone.
+                    if (EnteredSiteID == capturedEnteredSiteId)
+                        EnteredSiteName = siteName;
 
                     FinishSiteValidityCheck(capturedEnteredSiteId, true);
                 }
