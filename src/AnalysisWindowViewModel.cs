@@ -289,7 +289,7 @@ namespace Brironix.ERPAnalyser.GUI
 
             // Log files are added last, so they include the output from every probe and post
             // processor.
-            global::Brironix.ERPAnalyser.Core.Utils.AddLogFilesToAnalysis(analysis);
+            Utils.AddLogFilesToAnalysis(analysis);
         }
 
         private void InitializeProcessorLoaders(out ProbeLoader probeLoader, out PostProcessorLoader postProcessorLoader)
@@ -341,7 +341,7 @@ namespace Brironix.ERPAnalyser.GUI
 
         private void UploadAssets(ReportAnalysis analysis, string documentId, AnalysisReportClient client)
         {
-            var filesToUpload = global::Brironix.ERPAnalyser.Core.Utils.FindAllInstancesOf<FileAsset>(analysis).ToList();
+            var filesToUpload = Utils.FindAllInstancesOf<FileAsset>(analysis).ToList();
             AssetsToUpload = filesToUpload.Count;
             Stage = AnalysisStage.UploadingAssets;
             LogInformation($"Uploading {AssetsToUpload} Files");
