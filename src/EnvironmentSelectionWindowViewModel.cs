@@ -334,7 +334,7 @@ namespace Brironix.ERPAnalyser.GUI
 
         #region EnvironmentHasDocLink
 
-        bool _environmentHasDocLink { get; set; }
+        bool _environmentHasDocLink;
 
         public bool EnvironmentHasDocLink
         {
